@@ -16,7 +16,7 @@ namespace SkyForum.Tests;
 [Apartment(ApartmentState.STA)]
 public class ForumWindowTests
 {
-    const string Home = "https://www.forum.example/", Forum = "天空社区";
+    const string Home = "https://www.forum.example/", Topic = Home + "t/1", Handed = "未能打开系统浏览器。", Forum = "天空社区", Follow = "Follow link", Popup = "Open as popup";
     static readonly string[] Variables = { "XDG_DATA_HOME", "WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS", "WEBVIEW2_BROWSER_EXECUTABLE_FOLDER" };
     readonly string?[] before = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
     TcpListener forum = null!;
@@ -62,6 +62,23 @@ public class ForumWindowTests
         Pump(() => Status != "正在启动论坛…");
     }
 
+    void Page(string link, bool user = true, string button = Follow)
+    {
+        View.Controls.OfType<TextBox>().Single().Text = link;
+        View.Controls.OfType<CheckBox>().Single().Checked = user;
+        View.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
+    }
+
+    // Tells whether the link went to the browser, then reloads to clear the status.
+    bool HandsOver(string link, bool user = true, string button = Follow)
+    {
+        Page(link, user, button);
+        var handed = Status == Handed;
+        Button("刷新").PerformClick();
+        Pump(() => Status == Forum);
+        return handed;
+    }
+
     [Test]
     public void LoadsTheHomePage()
     {
@@ -72,5 +89,90 @@ public class ForumWindowTests
         Assert.That(Directory.Exists(Path.Combine(data, "SkyForum", "WebView2")));
         var settings = View.CoreWebView2.Settings;
         Assert.That(settings.AreHostObjectsAllowed || settings.IsWebMessageEnabled || settings.AreDevToolsEnabled, Is.False);
+    }
+
+    [Test]
+    public void KeepsNavigationOnTheForum()
+    {
+        Open();
+        Page(Topic);
+        Assert.That(HandsOver("https://other.example/") && HandsOver("https://www.forum.example:8443/"));
+        Assert.That(HandsOver("http://www.forum.example/") || HandsOver("https://u@www.forum.example/") ||
+            HandsOver("https://other.example/", false) || HandsOver("not a link"), Is.False);
+        Assert.That(Source, Is.EqualTo(Topic));
+    }
+
+    [Test]
+    public void FollowsOnlyTheUsersPopups()
+    {
+        Open();
+        Assert.That(HandsOver("https://other.example/", true, Popup));
+        Assert.That(HandsOver(Topic, false, Popup), Is.False);
+        Assert.That(Source, Is.EqualTo(Home));
+        Page(Topic, true, Popup);
+        Assert.That(Source, Is.EqualTo(Topic));
+    }
+
+    [Test]
+    public void BackFollowsTheHistory()
+    {
+        Open();
+        Page(Topic);
+        Button("返回").PerformClick();
+        Assert.That(Source, Is.EqualTo(Home));
+        Assert.That(Button("返回").Enabled, Is.False);
+    }
+
+    [Test]
+    public void RefreshRetriesAFailedLoad()
+    {
+        var port = Port;
+        forum.Stop();
+        Open();
+        Assert.That(Status, Is.EqualTo("连接失败，可点击刷新重试。"));
+        forum = new TcpListener(IPAddress.Loopback, port);
+        forum.Start();
+        Button("刷新").PerformClick();
+        Pump(() => Status == Forum);
+    }
+
+    [Test]
+    public void HomeButtonGoesHome()
+    {
+        Open();
+        Page(Topic);
+        Button("论坛首页").PerformClick();
+        Assert.That(Source, Is.EqualTo(Home));
+    }
+
+    [Test]
+    public void OpensTheCurrentPageInTheBrowser()
+    {
+        Open();
+        Button("在浏览器打开").PerformClick();
+        Assert.That(Status, Is.EqualTo(Handed));
+    }
+
+    [TestCase(DialogResult.No, "此电脑需要 Microsoft Edge WebView2 运行时。")]
+    [TestCase(DialogResult.Yes, Handed)]
+    public void OffersTheRuntimeDownload(DialogResult answer, string status)
+    {
+        Environment.SetEnvironmentVariable(Variables[2], Path.Combine(data, "runtime"));
+        using var timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+        timer.Tick += (_, _) => Application.OpenForms.Cast<Form>().SingleOrDefault(form => form != window)?.DialogResult = answer;
+        Open();
+        Assert.That(Status, Is.EqualTo(status));
+    }
+
+    [Test]
+    public void StaysOpenWhenTheViewCannotStart()
+    {
+        var file = Path.Combine(data, "file");
+        File.WriteAllText(file, "");
+        Environment.SetEnvironmentVariable(Variables[0], file);
+        Open();
+        Assert.That(Status, Is.EqualTo("无法启动应用视图，可用上方按钮在浏览器打开论坛。"));
+        Button("在浏览器打开").PerformClick();
+        Assert.That(Status, Is.EqualTo(Handed));
     }
 }
